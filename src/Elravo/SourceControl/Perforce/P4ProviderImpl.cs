@@ -269,7 +269,7 @@ namespace Elravo.SourceControl.Perforce
                 // The credential key combines the provider's technical name, the user-project
                 // token and the trimmed host:port value. This way saved credentials are kept
                 // separately per project and server.
-                mCredentialKey = ElravoCredential.CreateTargetKey(P4ProviderHandle.msInfo.Techname, SourceControlManager.Instance.UserProjectToken, ProjectSettings.HostPort.Trim());
+                mCredentialKey = CreateCredentialKey();
                 mCredentialComment = string.Format(CultureInfo.CurrentCulture, "Credentials for: '{0}' @ '{1}'",
                     ProjectSettings.Depot.Trim(), ProjectSettings.HostPort.Trim());
 
@@ -291,6 +291,15 @@ namespace Elravo.SourceControl.Perforce
                 ApplicationManifest.Instance.UiDispatcher.Invoke(new Action(RequestCredentials), DispatcherPriority.Normal);
             }
             return mCredentialsValid;
+        }
+
+        /// <summary>
+        /// Kept apart from Login because P4ProviderHandle names a WPF type: a runtime without WPF
+        /// can still compile Login and use given credentials.
+        /// </summary>
+        private string CreateCredentialKey()
+        {
+            return ElravoCredential.CreateTargetKey(P4ProviderHandle.msInfo.Techname, SourceControlManager.Instance.UserProjectToken, ProjectSettings.HostPort.Trim());
         }
 
         /// <summary>
