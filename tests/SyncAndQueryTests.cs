@@ -79,14 +79,17 @@ namespace P4SourceControlProvider.Tests
 		[Fact]
 		public void LocalFileInformationCoversServerAndPendingFiles()
 		{
+			TestDepot.Manager.WorkingCopyPath = mDepot.WorkingCopy;
+			mDepot.Submitted(mAlice, "c.txt");
+			TestDepot.Manager.WorkingCopyPath = mBobCopy;
 			var lBob = mDepot.LoggedIn("bob", "pw");
 			string lNew = Bob("new.txt");
 			File.WriteAllText(lNew, "new");
 			lBob.AddFiles(1, new[] { lNew });
 			var lInfo = lBob.GetLocalFileInformation(1, new[] { mBobCopy });
 			Assert.Equal(ScmSchedule.Added, lInfo[lNew].Schedule);
-			var lServerOnly = lInfo.Values.Single(i => i.WorkingCopyFullFilename == Bob("a.txt"));
-			Assert.False(lServerOnly.ExistsInWorkingCopy);
+			Assert.False(lInfo.Values.Single(i => i.WorkingCopyFullFilename == Bob("a.txt")).ExistsInWorkingCopy);
+			Assert.False(lInfo.Values.Single(i => i.WorkingCopyFullFilename == Bob("c.txt")).ExistsInWorkingCopy);
 		}
 
 		[Fact]

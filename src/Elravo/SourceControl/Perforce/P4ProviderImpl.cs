@@ -1175,9 +1175,10 @@ namespace Elravo.SourceControl.Perforce
             var lDepotFiles = Client.ListDepotFiles(aPaths.ToArray(), true, false);
             foreach (var fileInfo in lDepotFiles)
             {
-                // Depot entries are keyed by the lower-cased working-copy filename. An entry with
-                // that exact key is updated, otherwise a new one is added.
-                var theCleanFile = fileInfo.WorkingcopyFilename.ToLower();
+                // Depot entries are keyed by the lower-cased working-copy filename, or for a file
+                // that exists only on the server by its derived local path. An entry with that
+                // exact key is updated, otherwise a new one is added.
+                var theCleanFile = (fileInfo.WorkingcopyFilename != string.Empty ? fileInfo.WorkingcopyFilename : Client.ReplaceDepotWithWorkingPath(fileInfo.DepotFilename)).ToLower();
                 if (!aDictionary.TryGetValue(theCleanFile, out var lInfo))
                 {
                     lInfo = new ScmFileInformation();
