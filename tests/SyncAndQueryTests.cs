@@ -81,15 +81,16 @@ namespace P4SourceControlProvider.Tests
 		{
 			TestDepot.Manager.WorkingCopyPath = mDepot.WorkingCopy;
 			mDepot.Submitted(mAlice, "c.txt");
-			TestDepot.Manager.WorkingCopyPath = mBobCopy;
+			string lCopy = Path.Combine(mDepot.Root, "Bob");
+			TestDepot.Manager.WorkingCopyPath = lCopy;
 			var lBob = mDepot.LoggedIn("bob", "pw");
-			string lNew = Bob("new.txt");
+			string lNew = Path.Combine(lCopy, "new.txt");
 			File.WriteAllText(lNew, "new");
 			lBob.AddFiles(1, new[] { lNew });
-			var lInfo = lBob.GetLocalFileInformation(1, new[] { mBobCopy });
-			Assert.Equal(ScmSchedule.Added, lInfo[lNew].Schedule);
-			Assert.False(lInfo.Values.Single(i => i.WorkingCopyFullFilename == Bob("a.txt")).ExistsInWorkingCopy);
-			Assert.False(lInfo.Values.Single(i => i.WorkingCopyFullFilename == Bob("c.txt")).ExistsInWorkingCopy);
+			var lInfo = lBob.GetLocalFileInformation(1, new[] { lCopy });
+			Assert.Equal(ScmSchedule.Added, lInfo.Values.Single(i => i.WorkingCopyFullFilename == lNew).Schedule);
+			Assert.False(lInfo.Values.Single(i => i.WorkingCopyFullFilename == Path.Combine(lCopy, "a.txt")).ExistsInWorkingCopy);
+			Assert.False(lInfo.Values.Single(i => i.WorkingCopyFullFilename == Path.Combine(lCopy, "c.txt")).ExistsInWorkingCopy);
 		}
 
 		[Fact]

@@ -1128,9 +1128,10 @@ namespace Elravo.SourceControl.Perforce
                         lInfo.Schedule = ScmSchedule.Added;
                         lInfo.ExistsInWorkingCopy = true;
                         lInfo.NodeKind = ScmNodeKind.File;
-                        // A match is recorded as Added with revision -1. Dictionary.Add throws if
-                        // the same full filename was already collected.
-                        lCollectorDesc.Elements.Add(lFullFilename, lInfo);
+                        // A match is recorded as Added with revision -1, keyed by the lower-cased
+                        // full filename as the depot entries are. Dictionary.Add throws if the same
+                        // key was already collected.
+                        lCollectorDesc.Elements.Add(lFullFilename.ToLower(), lInfo);
                         break;
                     }
                 }
@@ -1176,8 +1177,8 @@ namespace Elravo.SourceControl.Perforce
             foreach (var fileInfo in lDepotFiles)
             {
                 // Depot entries are keyed by the lower-cased working-copy filename, or for a file
-                // that exists only on the server by its derived local path. An entry with that
-                // exact key is updated, otherwise a new one is added.
+                // that exists only on the server by its lower-cased derived local path. An entry the
+                // collector made under that key is updated, otherwise a new one is added.
                 var theCleanFile = (fileInfo.WorkingcopyFilename != string.Empty ? fileInfo.WorkingcopyFilename : Client.ReplaceDepotWithWorkingPath(fileInfo.DepotFilename)).ToLower();
                 if (!aDictionary.TryGetValue(theCleanFile, out var lInfo))
                 {
