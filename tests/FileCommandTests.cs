@@ -116,13 +116,18 @@ namespace P4SourceControlProvider.Tests
 			TestDepot.Manager.WorkingCopyPath = Path.Combine(mDepot.Root, "bob");
 			var lBob = mDepot.LoggedIn("bob", "pw");
 			lBob.UpdateWorkingCopy(1, TestDepot.Manager.WorkingCopyPath);
-			lBob.LockFiles(1, new[] { Path.Combine(TestDepot.Manager.WorkingCopyPath, "a.txt") }, "lock");
+			string lNotSynced = Path.Combine(TestDepot.Manager.WorkingCopyPath, "e.txt");
+			File.WriteAllText(lNotSynced, "e");
+			lBob.AddFiles(1, new[] { lNotSynced });
+			lBob.CommitFiles(1, new[] { lNotSynced }, "e");
+			lBob.LockFiles(1, new[] { Path.Combine(TestDepot.Manager.WorkingCopyPath, "a.txt"), lNotSynced }, "lock");
 			Assert.False(lBob.HasSuperUserRights(1));
 			Assert.True(lAlice.HasSuperUserRights(1));
+			Assert.Equal("bob", lAlice.GetLockInformationForPath(1, "", true)["e.txt"].Locker);
 
-			lAlice.RemoteBreakLocks(1, new[] { "a.txt" });
-			Assert.Equal("Elravo.SourceControl.Perforce.Messages.BreakLockForUser 1 bob", mDepot.LastMessage(LogEntryType.Message));
-			Assert.False(lAlice.ListFiles(1, null, true).Single().IsLocked);
+			lAlice.RemoteBreakLocks(1, new[] { "a.txt", "e.txt" });
+			Assert.Equal("Elravo.SourceControl.Perforce.Messages.BreakLockForUser 2 bob", mDepot.LastMessage(LogEntryType.Message));
+			Assert.DoesNotContain(lAlice.ListFiles(1, null, true), f => f.IsLocked);
 		}
 
 		[Fact]

@@ -1047,7 +1047,8 @@ namespace Elravo.SourceControl.Perforce
                     {
                         // Only locked files are included, and each entry's Locker is set to the
                         // file's owner.
-                        lockInformation[fi.WorkingcopyFilename.Substring(wscpLength)] = new ScmLockInformation
+                        string lLocalFile = fi.WorkingcopyFilename != string.Empty ? fi.WorkingcopyFilename : Client.ReplaceDepotWithWorkingPath(fi.DepotFilename);
+                        lockInformation[lLocalFile.Substring(wscpLength)] = new ScmLockInformation
                                                                                             {
                                                                                                 Locker = fi.Owner
                                                                                             };
