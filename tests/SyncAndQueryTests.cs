@@ -44,7 +44,7 @@ namespace P4SourceControlProvider.Tests
 			Assert.True(File.Exists(Bob("sub/b.txt")));
 			var lEvents = TestDepot.Manager.Notifications;
 			Assert.All(lEvents, e => Assert.Equal(ScmActionNotificationEventArgs.ScmCommandType.Update, e.CommandType));
-			Assert.Equal(ScmActionNotificationEventArgs.ScmMessageType.Error, lEvents.First(e => e.FullFilename == Bob("a.txt")).MessageType);
+			Assert.Equal(ScmActionNotificationEventArgs.ScmMessageType.Message, lEvents.First(e => e.FullFilename == Bob("a.txt")).MessageType);
 			Assert.Equal(ScmActionNotificationEventArgs.ScmMessageType.Message, lEvents.Last().MessageType);
 		}
 

@@ -1316,7 +1316,7 @@ namespace Elravo.SourceControl.Perforce
                 // was this file updated, and thus is as up-to-date as possible?
                 else if (aUpdatedFiles.Contains(lFilename.ToLower()))
                 {
-                    lEvtArgs.MessageType = ScmActionNotificationEventArgs.ScmMessageType.Error;
+                    lEvtArgs.MessageType = ScmActionNotificationEventArgs.ScmMessageType.Message;
                 }
 
                 // Without server status, the event carries the requested name, no lock, revision
