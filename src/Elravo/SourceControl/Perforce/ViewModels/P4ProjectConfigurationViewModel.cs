@@ -241,12 +241,8 @@ namespace Elravo.SourceControl.Perforce.ViewModels
 
                 if (result != null)
                 {
-                    // An existing entry is left unchanged, so Error keeps showing the first
-                    // recorded key until the property validates clean.
-                    if (!mPropertyErrors.ContainsKey(aColumnName))
-                    {
-                        mPropertyErrors.Add(aColumnName, result);
-                    }
+                    // An existing entry takes the new key, so Error shows the latest reason.
+                    mPropertyErrors[aColumnName] = result;
                 }
                 if (result == null && mPropertyErrors.ContainsKey(aColumnName))
                 {
