@@ -54,9 +54,9 @@ namespace Elravo.SourceControl.Perforce
         static P4ProviderImpl()
         {
             ExceptionFormatterRegistry.RegisterFormatter(
-                typeof(P4APIExceptions), (P4DefaultExceptionFormatter));
+                typeof(P4APIExceptions), P4DefaultExceptionFormatter);
             ExceptionFormatterRegistry.RegisterFormatter(
-                typeof(P4ProviderException), (P4DefaultExceptionFormatter));
+                typeof(P4ProviderException), P4DefaultExceptionFormatter);
         }
         /// <summary>
         /// For a user-facing dump, a wrapping exception that has an inner exception returns null,
@@ -1476,15 +1476,15 @@ namespace Elravo.SourceControl.Perforce
                 {
                     // The lambda writes the captured lValue, so a value found in the config file
                     // is visible after the call.
-                    lAction = lAction ?? (Action)(() => {
+                    lAction = () => {
                         string lP4Config = File.ReadAllText(lP4ConfigFile);
                         var lP4Properties = new PropertyDictionary(lP4Config);
                         lValue = lP4Properties[aName];
-                    });
+                    };
 
                     // Errors while reading or parsing the config file are handled by DoGracefully;
                     // lValue then stays empty and the registry is tried.
-                    DebugUtils.DoGracefully((Action)lAction);
+                    DebugUtils.DoGracefully(lAction);
                 }
             }
 

@@ -145,7 +145,7 @@ namespace Elravo.SourceControl.Perforce.ViewModels
 
                 foreach (string msg in mPropertyErrors.Values)
                 {
-                    sb.AppendLine(RootModel.Instance.TextRepository.LocalizeStringNoFormat((msg)));
+                    sb.AppendLine(RootModel.Instance.TextRepository.LocalizeStringNoFormat(msg));
                 }
 
                 return sb.ToString();
@@ -169,7 +169,7 @@ namespace Elravo.SourceControl.Perforce.ViewModels
 
         public override void PropertyChangePipeline(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == $"{nameof(this.UseStandardWorkspace)}")
+            if (e.PropertyName == nameof(this.UseStandardWorkspace))
             {
                 // Keeps editability in step when the flag changes through a notification rather
                 // than through the setter above.
