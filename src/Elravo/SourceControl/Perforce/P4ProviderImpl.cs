@@ -1033,7 +1033,7 @@ namespace Elravo.SourceControl.Perforce
                 // Example: workspace "C:\wc" and relative "\dir" give "C:\wc\dir", length 9.
                 // Adding 1 skips the next separator, so "C:\wc\dir\a.txt" becomes the key "a.txt".
                 string theFullPath = Client.WorkspacePath + aRelativePath;
-                int wscpLength = theFullPath.Length + 1;
+                int lFolderPrefixLength = theFullPath.Length + 1;
                 // The "\..." suffix always queries every file below the folder, at any depth.
                 List<PerforceClient.P4FileInfo> lFilesInfo = Client.GetFilesStat(new[] { Client.WorkspacePath + aRelativePath + @"\..." });
 
@@ -1048,7 +1048,7 @@ namespace Elravo.SourceControl.Perforce
                         // Only locked files are included, and each entry's Locker is set to the
                         // file's owner.
                         string lLocalFile = fi.WorkingcopyFilename != string.Empty ? fi.WorkingcopyFilename : Client.ReplaceDepotWithWorkingPath(fi.DepotFilename);
-                        lockInformation[lLocalFile.Substring(wscpLength)] = new ScmLockInformation
+                        lockInformation[lLocalFile.Substring(lFolderPrefixLength)] = new ScmLockInformation
                                                                                             {
                                                                                                 Locker = fi.Owner
                                                                                             };
@@ -1591,7 +1591,7 @@ namespace Elravo.SourceControl.Perforce
             // the built-in default.
             try
             {
-                string theComputerName = Environment.UserName;
+                string theSystemUserName = Environment.UserName;
                 string theMachineName = NetUtils.GetMachineName();
 
                 string theClientNamePattern = AwsConnector.Instance.GetServerProperty("P4.WorkspaceNamePattern");
@@ -1607,7 +1607,7 @@ namespace Elravo.SourceControl.Perforce
                 // specifiers in names. The arguments are inserted unchanged.
                 theClientNamePattern = theClientNamePattern.Replace("@", "").Replace("#", "");
 
-                return string.Format(theClientNamePattern, aUserProjectToken, aUserName, theComputerName, theMachineName);
+                return string.Format(theClientNamePattern, aUserProjectToken, aUserName, theSystemUserName, theMachineName);
             }
             catch
             {
